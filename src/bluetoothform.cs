@@ -620,7 +620,7 @@ namespace milaVik
         {
             // Only finished rows whose staged temp file still exists can be saved.
             if (r == null || !r.done || r.path == null || r.path.Length == 0 || !File.Exists(r.path)) return;
-            string safe = Fmt.SafeName(r.name);
+            string safe = BtFile.SafeName(r.name);
             using (var dlg = new SaveFileDialog())
             {
                 dlg.Title = "받은 파일 저장";

@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using Xunit;
+
+namespace milaVik.Tests
+{
+    // BtLink 를 블루투스 대역(stubs/bluetooth, LD_LIBRARY_PATH 로 찾는다) 위에서 돌린다.
+    // 두 라디오는 한 프로세스 안에서 환경 변수를 바꿔 가며 만든다 — 대역은 부를 때마다 읽는다.
+    public class BtLinkTests
+    {
+        private const string AddrA = "00:11:22:33:44:55";
+        private const string AddrB = "00:11:22:33:44:66";
+
+        private static void Air()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "milaVik-air-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("BTSTUB_DIR", dir);
+        }
+
+        private static void Radio(string name, string addr)
+        {
+            Environment.SetEnvironmentVariable("BTSTUB_NAME", name);
+            Environment.SetEnvironmentVariable("BTSTUB_ADDR", addr);
+        }
+
+        // 한 쪽 끝에서 본 상태와 틀을 모은다.
+        private sealed class End
+        {
+            public readonly BtLink link = new BtLink();
+            private readonly BlockingCollection<string> _states = new BlockingCollection<string>();
+            private readonly BlockingCollection<BtFrame> _frames = new BlockingCollection<BtFrame>();
+
+            public End()
+            {
+                link.StateChanged += (s, note) => _states.Add(s);
+                link.FrameArrived += f => _frames.Add(f);
+            }
+
+            public void Wait(string state)
+            {
+                string s;
+                while (_states.TryTake(out s, 10000)) if (s == state) return;
+                throw new TimeoutException("상태 " + state + " 가 오지 않았습니다");
+            }
+
+            public BtFrame Next(string type)
+            {
+                BtFrame f;
+                Assert.True(_frames.TryTake(out f, 10000), type + " 틀이 오지 않았습니다");
+                Assert.Equal(type, f.type);
+                return f;
+            }
+        }
+
+        [Fact]
+        public void TwoRadiosPairTalkAndCarryAFile()
+        {
+            Air();
+            Radio("에이 PC", AddrA);
+            End a = new End();
+            Assert.Equal("에이 PC", BtLink.LocalName());
+            a.link.Listen();
+            a.Wait(BtLink.SListening);
+
+            Radio("B", AddrB);
+            End b = new End();
+            Assert.Equal("B", BtLink.LocalName());
+            var devs = b.link.Bonded();
+            Assert.Single(devs);
+            Assert.Equal("에이 PC", devs[0].name);
+            Assert.Equal(AddrA, devs[0].address);
+            Assert.True(devs[0].remembered);
+
+            b.link.Connect(devs[0].raw, devs[0].name);
+            a.Wait(BtLink.SOpen);
+            b.Wait(BtLink.SOpen);
+            Assert.True(a.link.Send(BtFrame.Hi("에이", "1.0.5")));
+            Assert.Equal("에이", b.Next(BtFrame.THi).nick);
+            Assert.True(b.link.Send(BtFrame.Msg("m1", "비", "안녕 👋", 0)));
+            Assert.Equal("안녕 👋", a.Next(BtFrame.TMsg).text);
+
+            // B 가 BluetoothForm.SendFile 처럼 보내고, A 가 ReceiveBegin/Part/End 처럼 받는다.
+            byte[] data = new byte[40000];
+            new Random(7).NextBytes(data);
+            string src = Path.GetTempFileName();
+            File.WriteAllBytes(src, data);
+            string sha = BtFile.Sha256(src);
+            Assert.True(b.link.Send(BtFrame.File("f1", "비", "사진.bin", data.Length, sha, 0)));
+            for (int i = 0; i < BtFile.Parts(data.Length); i++)
+                Assert.True(b.link.Send(BtFrame.Part("f1", i, BtFile.B64(BtFile.ReadChunk(src, i)))));
+            Assert.True(b.link.Send(BtFrame.Fend("f1", data.Length, sha)));
+
+            BtFrame offer = a.Next(BtFrame.TFile);
+            BtFile.In rx = new BtFile.In();
+            Assert.True(rx.Begin(Path.Combine(Path.GetTempPath(), "milaVik-bt-" + Guid.NewGuid().ToString("N")), offer.id, offer.name, offer.size, offer.sha));
+            for (int i = 0; i < 3; i++)
+            {
+                BtFrame part = a.Next(BtFrame.TPart);
+                Assert.True(rx.Part(part.seq, part.data));
+            }
+            a.Next(BtFrame.TFend);
+            Assert.Equal("", rx.Finish());
+            Assert.Equal(sha, BtFile.Sha256(rx.file));
+            Assert.Equal(data, File.ReadAllBytes(rx.file));
+            Assert.True(a.link.Send(BtFrame.Fok("f1", true, "")));
+            Assert.True(b.Next(BtFrame.TFok).ok);
+
+            b.link.Close();
+            a.Wait(BtLink.SClosed);
+            Assert.False(a.link.IsOpen);
+            a.link.Close();
+        }
+
+        [Fact]
+        public void ConnectToARadioThatDoesNotListenEndsClosed()
+        {
+            Air();
+            Radio("A", AddrA);
+            new BtLink();                       // A 는 켜져 있지만 기다리지 않는다
+            Radio("B", AddrB);
+            End b = new End();
+            var devs = b.link.Bonded();
+            Assert.Single(devs);
+            b.link.Connect(devs[0].raw, devs[0].name);
+            b.Wait(BtLink.SClosed);
+            Assert.False(b.link.IsOpen);
+        }
+    }
+}
