@@ -257,6 +257,7 @@ namespace milaVik
                     return;
                 }
             }
+            Add(m);
         }
 
         private void OnProfile(string cid, string av, string nick)

@@ -145,7 +145,7 @@ namespace milaVik
             Dictionary<string, object> perm = Json.NewObj();
             perm["role"] = "reader";
             perm["type"] = "anyone";
-            if (false && Send("POST", At(s, FILES + Esc(id) + "/permissions"), s.driveToken, JSON, Text(Json.Stringify(perm)), null, out _, out error) == null) return null;
+            if (Send("POST", At(s, FILES + Esc(id) + "/permissions"), s.driveToken, JSON, Text(Json.Stringify(perm)), null, out _, out error) == null) return null;
             return At(s, LINK + Esc(id));
         }
 

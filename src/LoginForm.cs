@@ -459,7 +459,7 @@ namespace milaVik
             else
             {
                 int idx = _s.avatarColor;
-                _avatarBox.Image = Avatars.Circle(Profile.Colors[idx], _s.nick, 56);
+                _avatarBox.Image = Avatars.Circle(Profile.Colors[idx], Profile.Initial(_s.nick), 56);
             }
             // An empty nickname shows a fallback label instead of a blank line.
             _profileName.Text = _s.nick.Length > 0 ? _s.nick : "이름 없음";

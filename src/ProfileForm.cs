@@ -159,9 +159,9 @@ namespace milaVik
                     using (Image src = Image.FromFile(_s.avatarPath))
                         _preview.Image = Avatars.Circle(new Bitmap(src), "", 88);
                 }
-                catch (Exception) { _preview.Image = Avatars.Circle(Profile.Colors[_color], _nick.Text, 88); }
+                catch (Exception) { _preview.Image = Avatars.Circle(Profile.Colors[_color], Profile.Initial(TextBoxExt.RealText(_nick)), 88); }
             }
-            else _preview.Image = Avatars.Circle(Profile.Colors[_color], _nick.Text, 88);
+            else _preview.Image = Avatars.Circle(Profile.Colors[_color], Profile.Initial(TextBoxExt.RealText(_nick)), 88);
         }
 
         void PickPhoto()

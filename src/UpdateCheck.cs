@@ -27,8 +27,7 @@ namespace milaVik
         static AppUpdate Check(string server, out string error)
         {
             error = null;
-            server = (server ?? "").Trim().TrimEnd('/');
-            if (server.Length == 0) { error = "서버가 정해져 있지 않습니다"; return null; }
+            server = server.Trim().TrimEnd('/');
 
             string body;
             try
@@ -42,16 +41,12 @@ namespace milaVik
                     body = r.ReadToEnd();
                 }
             }
-            catch (WebException ex)
-            {
-                HttpWebResponse res = ex.Response as HttpWebResponse;
-                if (res != null) { error = "서버가 " + (int)res.StatusCode + " 로 답했습니다"; res.Close(); }
-                else error = "서버에 닿지 못했습니다 (" + ex.Message + ")";
-                return null;
-            }
             catch (Exception ex)
             {
-                error = "서버에 닿지 못했습니다 (" + ex.Message + ")";
+                WebException we = ex as WebException;
+                HttpWebResponse res = we == null ? null : we.Response as HttpWebResponse;
+                if (res != null) { error = "서버가 " + (int)res.StatusCode + " 로 답했습니다"; res.Close(); }
+                else error = "서버에 닿지 못했습니다";
                 return null;
             }
 

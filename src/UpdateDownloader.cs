@@ -66,7 +66,7 @@ namespace milaVik
             {
                 HttpWebResponse res = ex.Response as HttpWebResponse;
                 if (res != null) { error = "서버가 " + (int)res.StatusCode + " 로 답했습니다"; res.Close(); }
-                else error = "서버에 닿지 못했습니다 (" + ex.Message + ")";
+                else error = "서버에 닿지 못했습니다";
             }
             catch (Exception ex)
             {

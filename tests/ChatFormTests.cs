@@ -1,8 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using milaVik;
@@ -16,18 +12,9 @@ namespace milaVik.Tests
         [Fact]
         public void MessageFromAnotherClientShowsAsBubble()
         {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir.TrimEnd('/', '\\'));
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            string url = "http://127.0.0.1:" + ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            Process relay = Process.Start(new ProcessStartInfo("dotnet", "\"" + Path.Combine(dir, "stubs/relay/bin/Debug/net10.0/relay.dll") + "\" --urls " + url) { UseShellExecute = false, RedirectStandardOutput = true });
-            try
+            using (RelayServer relay = new RelayServer())
             {
-                int ms;
-                for (int i = 0; i < 100 && HttpFile.Health(url, out ms) != ""; i++) Thread.Sleep(200);
-
+                string url = relay.Url;
                 // 상대가 먼저 들어와 있다가, 창이 들어온 것을 보면(2명) 말한다.
                 ChatClient other = new ChatClient(url, "room1234", "pass1234", "상대");
                 other.PresenceChanged += (count, names) => { if (count == 2) other.Say("안녕하세요 반가워요"); };
@@ -53,10 +40,6 @@ namespace milaVik.Tests
                 ui.Join();
                 other.Close();
                 Assert.True(seen);
-            }
-            finally
-            {
-                relay.Kill();
             }
         }
 

@@ -106,30 +106,31 @@ namespace milaVik.Tests
         public void TwoClientsTalkDeleteAndChangeProfile()
         {
             using (var a = new Peer(_srv.Url, "room-talk", "pass1", "가을"))
-            using (var b = a.Wait("state open") == null ? null : new Peer(_srv.Url, "room-talk", "pass1", "보라"))
             {
-                b.Wait("state open");
-                a.Wait("presence 2 가을, 보라");
-                Assert.True(a.C.Say("안녕"));
-                string mine = a.Wait("msg text 안녕 True ");
-                b.Wait("msg text 안녕 False ");
-                string id = mine.Split(' ').Last();
+                a.Wait("state open");
+                using (var b = new Peer(_srv.Url, "room-talk", "pass1", "보라"))
+                {
+                    b.Wait("state open");
+                    a.Wait("presence 2 가을, 보라");
+                    Assert.True(a.C.Say("안녕"));
+                    string mine = a.Wait("msg text 안녕 True ");
+                    b.Wait("msg text 안녕 False ");
+                    string id = mine.Split(' ').Last();
 
-                Assert.True(b.C.Delete(id));
-                b.Wait("error ");                                   // 남의 글은 못 지운다
-                Assert.True(a.C.Delete(id));
-                a.Wait("del " + id);
-                b.Wait("del " + id);
+                    Assert.True(b.C.Delete(id));
+                    b.Wait("error ");                               // 남의 글은 못 지운다
+                    Assert.True(a.C.Delete(id));
+                    a.Wait("del " + id);
+                    b.Wait("del " + id);
 
-                b.C.SetAvatar("c3");
-                a.Wait("prof c3 보라");
-
+                    b.C.SetAvatar("c3");
+                    a.Wait("prof c3 보라");
+                }
+                a.Wait("presence 1 가을");
                 using (var c = new Peer(_srv.Url, "room-talk", "wrong", "도둑"))
                 {
                     Assert.Equal("state auth_error 비밀번호가 맞지 않습니다.", c.Wait("state auth_error"));
                 }
-                b.Dispose();
-                a.Wait("presence 1 가을");
             }
         }
 
