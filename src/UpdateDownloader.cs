@@ -70,7 +70,7 @@ namespace milaVik
             }
             catch (Exception ex)
             {
-                error = ex.Message;
+                error = "받는 중에 문제가 생겼습니다 (" + ex.Message + ")";
             }
 
             if (error == null) return path;

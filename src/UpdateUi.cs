@@ -75,6 +75,7 @@ namespace milaVik
             dlg.MaximizeBox = false;
             dlg.MinimizeBox = false;
             dlg.Font = Ui.Font(9f, false);
+            dlg.BackColor = Ui.BG;
 
             Label l = Ui.Label("받는 중…", 9f, Ui.TEXT, false);
             l.Location = new Point(18, 14);

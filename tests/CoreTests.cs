@@ -6,6 +6,7 @@ using Xunit;
 
 namespace milaVik.Tests
 {
+    [Collection("settings")]
     public class CoreTests
     {
         [Fact]

@@ -111,6 +111,7 @@ namespace milaVik.Tests
             Assert.Equal("milaVik.exe", Path.GetFileName(r.Item1.url));
             Assert.Equal(_exe, File.ReadAllBytes(r.Item1.url));
             Assert.Equal(100, last);
+            Directory.Delete(Path.GetDirectoryName(r.Item1.url), true);
 
             u = AppUpdate.From(Json.ParseObject(Manifest(71, new string('0', 64))));
             r = Wait<Tuple<AppUpdate, string>>(k => UpdateDownloader.DownloadAsync(u, (p, d, t) => { }, (g, e) => k(Tuple.Create(g, e))));
