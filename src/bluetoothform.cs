@@ -70,7 +70,7 @@ namespace milaVik
         {
             // 머리글
             _header = new Panel();
-            _header.Height = 66;
+            _header.SetBounds(0, 0, ClientSize.Width, 66);
             _header.BackColor = Ui.HEADER_A;
             Controls.Add(_header);
 
