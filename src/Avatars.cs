@@ -81,7 +81,12 @@ namespace milaVik {
                         using (MemoryStream ms = new MemoryStream(data))
                         using (Image src = Image.FromStream(ms)) {
                             Image made = Circle(new Bitmap(src), "", size);
-                            lock (_lock) { _cache[key] = made; }
+                            lock (_lock)
+                            {
+                                _cache[key] = made;
+                                // 받는 동안 놓아 둔 색 원은 버려, 다음 Get 이 사진을 쓰게 합니다.
+                                foreach (string k in new List<string>(_cache.Keys)) if (k.StartsWith("a" + id + "|")) _cache.Remove(k);
+                            }
                             // This runs on the download thread after the image is stored under the
                             // photo key.
                             if (Loaded != null) Loaded();

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Net.NetworkInformation;
@@ -182,6 +181,8 @@ namespace milaVik
         private void ApplyState(string state, string note)
         {
             _open = state == "open";
+            // 새 연결의 신호는 첫 퐁에서 다시 잰다.
+            if (_open) _signalNote = "";
             _stateNote = string.IsNullOrEmpty(note) ? state : note;
             ShowStatus();
             if (state == "auth_error")
@@ -364,7 +365,7 @@ namespace milaVik
         {
             if (m.savedPath.Length > 0 && File.Exists(m.savedPath))
             {
-                try { Process.Start(m.savedPath); } catch (Exception) { }
+                DriveAuth.OpenBrowser(m.savedPath);
                 return;
             }
             if (m.downProgress >= 0) return;
@@ -409,12 +410,6 @@ namespace milaVik
                     RedrawAt(_msgs.IndexOf(m));
                 });
             }) { IsBackground = true }.Start();
-        }
-
-        private static void OpenLink(string url)
-        {
-            if (string.IsNullOrEmpty(url)) return;
-            try { Process.Start(url); } catch (Exception) { }
         }
 
         // ---- 글 목록 ----
@@ -543,7 +538,7 @@ namespace milaVik
 
             EventHandler click = null;
             if (isFile && !m.mine && m.file.id.Length > 0) click = (a, b) => ClickFile(m);
-            if (isDrive && m.driveUrl.Length > 0) click = (a, b) => OpenLink(m.driveUrl);
+            if (isDrive && m.driveUrl.Length > 0) click = (a, b) => DriveAuth.OpenBrowser(m.driveUrl);
             ContextMenuStrip menu = null;
             if (m.mine && !m.id.StartsWith("local-"))
             {
