@@ -41,6 +41,8 @@ namespace milaVik {
             // This is built outside the lock. Two callers may both build it, and the last one
             // stored wins.
             Image made = Make(av, nick, size);
+            // 사진은 "photo:" 칸에 따로 남으니, 받는 동안 놓는 색 원은 여기 두지 않습니다.
+            if (av != null && av.StartsWith("a")) return made;
             lock (_lock) { _cache[key] = made; }
             return made;
         }
@@ -81,12 +83,7 @@ namespace milaVik {
                         using (MemoryStream ms = new MemoryStream(data))
                         using (Image src = Image.FromStream(ms)) {
                             Image made = Circle(new Bitmap(src), "", size);
-                            lock (_lock)
-                            {
-                                _cache[key] = made;
-                                // 받는 동안 놓아 둔 색 원은 버려, 다음 Get 이 사진을 쓰게 합니다.
-                                foreach (string k in new List<string>(_cache.Keys)) if (k.StartsWith("a" + id + "|")) _cache.Remove(k);
-                            }
+                            lock (_lock) { _cache[key] = made; }
                             // This runs on the download thread after the image is stored under the
                             // photo key.
                             if (Loaded != null) Loaded();

@@ -193,6 +193,17 @@ namespace milaVik.Tests
                     string av = HttpFile.UploadAvatar(_srv.Url, a.C.Token, up, out err);
                     Assert.True(av != null, err);
                     Assert.Equal(data, HttpFile.GetBytes(HttpFile.AvatarUrl(_srv.Url, b.C.Token, "a" + av)));
+
+                    // 상대의 사진은 받는 동안 색 원이었다가, 받은 뒤에는 사진이 된다.
+                    string pic = Path.Combine(dir, "me.png");
+                    using (var bmp = new System.Drawing.Bitmap(8, 8)) bmp.Save(pic, System.Drawing.Imaging.ImageFormat.Png);
+                    string pid = HttpFile.UploadAvatar(_srv.Url, a.C.Token, pic, out err);
+                    var avatars = new Avatars { Server = _srv.Url, Token = b.C.Token };
+                    var loaded = new ManualResetEventSlim();
+                    avatars.Loaded = () => loaded.Set();
+                    var first = avatars.Get("a" + pid, "가을", 28);
+                    Assert.True(loaded.Wait(10000));
+                    Assert.NotSame(first, avatars.Get("a" + pid, "가을", 28));
                 }
                 finally { Directory.Delete(dir, true); }
             }
