@@ -246,7 +246,7 @@ namespace milaVik
                 while (!_stop && !_quickRetry)
                 {
                     if (until - Environment.TickCount <= 0) break;
-                    Monitor.Wait(_sleepLock, 400);
+                    try { Monitor.Wait(_sleepLock, 400); } catch (ThreadInterruptedException) { break; }   // Close 가 깨웠다
                 }
                 _quickRetry = false;
             }

@@ -406,7 +406,7 @@ namespace milaVik
                         _s.lastSaveDir = Path.GetDirectoryName(to);
                         _s.Save();
                     }
-                    else MessageBox.Show(this, "받지 못했습니다 — " + err, "파일", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    else MessageBox.Show(this, err, "파일", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     RedrawAt(_msgs.IndexOf(m));
                 });
             }) { IsBackground = true }.Start();

@@ -87,6 +87,7 @@ namespace milaVik
         {
             error = "";
             string url = Base(server) + "/files/" + Uri.EscapeDataString(fileId ?? "") + "?token=" + Uri.EscapeDataString(token ?? "");
+            bool wrote = false;
             try
             {
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
@@ -94,13 +95,14 @@ namespace milaVik
                 using (Stream src = res.GetResponseStream())
                 using (FileStream dst = new FileStream(toPath, FileMode.Create, FileAccess.Write))
                 {
+                    wrote = true;
                     Copy(src, dst, res.ContentLength, progress);
                 }
                 return true;
             }
             catch (Exception ex)
             {
-                try { File.Delete(toPath); } catch (Exception) { }   // 반쯤 받은 파일은 남기지 않는다
+                if (wrote) try { File.Delete(toPath); } catch (Exception) { }   // 반쯤 받은 파일은 남기지 않는다 (쓰기 전의 실패면 있던 파일을 그대로 둔다)
                 error = Reason(ex, "받지 못했습니다");
                 return false;
             }

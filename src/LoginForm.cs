@@ -565,8 +565,9 @@ namespace milaVik
             this.BackColor = Ui.BG;
             RefreshProfile();
             RefreshRecent();
-            LayoutCards(null, null);
+            // 배치를 다시 켠 뒤에 놓아야 채워진 판이 창 폭을 받습니다.
             ResumeLayout();
+            LayoutCards(null, null);
         }
 
         void OpenBluetooth()

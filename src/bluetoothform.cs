@@ -178,7 +178,6 @@ namespace milaVik
             _inputBar.Controls.Add(_send);
 
             Resize += (a, b) => LayoutAreas();
-            RenderAll();
         }
 
         private void LayoutAreas()
@@ -941,11 +940,14 @@ namespace milaVik
         }
 
         /// <summary>
-        /// The children are rebuilt so the new theme colours apply. _msgs survives, and BuildUi
-        /// calls RenderAll to redraw the history.
+        /// The children are rebuilt so the new theme colours apply. _msgs survives, and RenderAll
+        /// redraws the history once the layout has sized the list.
         /// </summary>
         private void Rebuild()
         {
+            // 글줄과 연결 상태는 다시 만든 뒤에도 그대로 둡니다.
+            string status = _status == null ? "" : _status.Text;
+            bool warn = _status != null && _status.ForeColor.ToArgb() == Color.FromArgb(255, 193, 193).ToArgb();
             SuspendLayout();
             DisposeChildren();
             // Nulling the fields makes the null checks in the layout and status helpers skip work
@@ -958,7 +960,11 @@ namespace milaVik
             _input = null;
             _status = null;
             BuildUi();
+            BackColor = Ui.BG;
+            SetStatus(status, warn);
+            _setup.Visible = !_link.IsOpen;
             LayoutAreas();
+            RenderAll();
             ResumeLayout();
         }
 

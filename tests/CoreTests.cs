@@ -95,7 +95,9 @@ namespace milaVik.Tests
                 var boxes = All<TextBox>(f);
                 TextBoxExt.ClearHint(boxes[0]);
                 boxes[0].Text = "우리방1";
+                int cardW = All<RoundPanel>(f).Max(p => p.Width);
                 All<RoundButton>(f).First(b => b.Name == "theme").PerformClick();
+                Assert.Equal(cardW, All<RoundPanel>(f).Max(p => p.Width));
                 Assert.True(Theme.Dark);
                 Assert.Equal("우리방1", TextBoxExt.RealText(All<TextBox>(f)[0]));
                 Assert.Equal("밝게", All<RoundButton>(f).First(b => b.Name == "theme").Text);
@@ -103,6 +105,39 @@ namespace milaVik.Tests
                 f.Close();
             }
             Palette.Apply(false);
+        }
+
+        [Fact]
+        public void ProfileColourAndNickAreSavedAndShownOnLoginCard()
+        {
+            Palette.Apply(false);
+            var s = new Settings();
+            using (var f = new LoginForm(s))
+            {
+                f.Show();
+                // [바꾸기]가 연 프로필 창에서 색을 고르고 이름을 쓴 뒤 [저장]을 누릅니다.
+                var t = new Timer { Interval = 100 };
+                t.Tick += (a, b) =>
+                {
+                    var p = Application.OpenForms.OfType<ProfileForm>().FirstOrDefault();
+                    if (p == null) return;
+                    t.Stop();
+                    All<Button>(p).First(d => d.BackColor == Profile.Colors[3]).PerformClick();
+                    TextBox nick = All<TextBox>(p).Single();
+                    TextBoxExt.ClearHint(nick);
+                    nick.Text = "하늘";
+                    All<Button>(p).First(d => d.Text == "저장").PerformClick();
+                };
+                t.Start();
+                All<RoundButton>(f).First(b => b.Name == "profileEdit").PerformClick();
+                var back = Settings.Load();
+                Assert.Equal("하늘", back.nick);
+                Assert.Equal(3, back.avatarColor);
+                var labels = All<Label>(f).Select(l => l.Text).ToList();
+                Assert.Contains("하늘", labels);
+                Assert.Contains(labels, l => l.StartsWith("기본 배경색 4번"));
+                f.Close();
+            }
         }
 
         static List<T> All<T>(Control c) where T : Control

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
 using Xunit;
@@ -65,6 +66,8 @@ namespace milaVik.Tests
             C.ProfileChanged += (cid, av, nick2) => Add("prof " + av + " " + nick2);
             C.ServerError += e => Add("error " + e);
             C.SignalChanged += (rtt, bad) => Add("signal " + (bad ? "bad" : "good") + " " + rtt);
+            // 대화방 창(OnWelcome)처럼 지난 글을 Msg.From 으로 읽는다.
+            C.Welcomed += w => Add("welcome " + string.Join(" | ", ((List<object>)Json.Get(w, "history")).Select(o => Msg.From((Dictionary<string, object>)o, C.MyCid)).Select(m => m.text + " " + m.mine + " " + m.id)));
             C.Start();
         }
 
@@ -125,8 +128,19 @@ namespace milaVik.Tests
 
                     b.C.SetAvatar("c3");
                     a.Wait("prof c3 보라");
+                    Assert.True(b.C.Say("남긴 글"));
+                    b.Wait("msg text 남긴 글 True");
                 }
                 a.Wait("presence 1 가을");
+                // 다시 들어온 사람은 지난 자기 글을 제 것으로 보고 지울 수 있다.
+                using (var b = new Peer(_srv.Url, "room-talk", "pass1", "보라"))
+                {
+                    string w = b.Wait("welcome ");
+                    string id = w.Split(' ').Last();
+                    Assert.Equal("welcome 남긴 글 True " + id, w);
+                    Assert.True(b.C.Delete(id));
+                    a.Wait("del " + id);
+                }
                 using (var c = new Peer(_srv.Url, "room-talk", "wrong", "도둑"))
                 {
                     Assert.Equal("state auth_error 비밀번호가 맞지 않습니다.", c.Wait("state auth_error"));
@@ -143,6 +157,9 @@ namespace milaVik.Tests
                 a.Wait("signal good ");                             // 5초마다 핑 → 퐁
                 _srv.Stop();
                 a.Wait("state closed");
+                // 다시 붙기를 기다리는 중에 Close 가 Interrupt 로 깨워도 그 대기(Pause)는 예외 없이 끝난다.
+                Thread.CurrentThread.Interrupt();
+                typeof(ChatClient).GetMethod("Pause", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new ChatClient(_srv.Url, "room-drop", "pass1", "보라"), new object[] { 5000L });
                 int ms;
                 Assert.StartsWith("서버에 닿지 못했습니다", HttpFile.Health(_srv.Url, out ms));
                 _srv.Start();
@@ -178,6 +195,13 @@ namespace milaVik.Tests
 
                     Assert.True(a.C.SayFile(Json.Str(f, "id", ""), ""));
                     b.Wait("msg file 사진.bin False");
+
+                    // 받기에 실패해도 덮어쓰려던 파일은 그대로 남는다.
+                    string keep = Path.Combine(dir, "keep.bin");
+                    File.WriteAllBytes(keep, data);
+                    Assert.False(HttpFile.Download(_srv.Url, b.C.Token, "no-such-id", keep, null, out err));
+                    Assert.Equal("받지 못했습니다 — 서버에 없는 파일입니다.", err);
+                    Assert.Equal(data, File.ReadAllBytes(keep));
 
                     string down = Path.Combine(dir, "down.bin");
                     Assert.True(HttpFile.Download(_srv.Url + "/", b.C.Token, Json.Str(f, "id", ""), down, null, out err), err);
