@@ -117,8 +117,8 @@ namespace milaVik
                     if (UpdateDownloader.CanReplace(exe) && MessageBox.Show(owner, "다 받았습니다. 지금 바꿔서 다시 시작할까요?\r\n(창이 잠깐 닫혔다가 새 판으로 열립니다)", "업데이트", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                     {
                         // The app exits only if the swap was started. Otherwise it falls through
-                        // to the manual instructions. Mono 에서 설정 창 안의 Application.Exit 는 그 창의
-                        // 고리만 끝내므로, 옛 프로세스는 Environment.Exit 로 끝냅니다.
+                        // to the manual instructions.
+                        // Mono 에서 설정 창 안의 Application.Exit 는 그 창의 고리만 끝내므로, 옛 프로세스는 Environment.Exit 로 끝냅니다.
                         if (UpdateDownloader.ApplyAndRestart(got.url, exe)) { Application.Exit(); Environment.Exit(0); }
                     }
                     MessageBox.Show(owner, "받은 파일:\r\n" + got.url + "\r\n\r\n이 폴더에 있는 milaVik.exe 를 바꿔 넣으면 새 판이 됩니다.", "업데이트", MessageBoxButtons.OK, MessageBoxIcon.Information);
