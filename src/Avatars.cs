@@ -81,8 +81,9 @@ namespace milaVik {
                 if (data != null) {
                     try {
                         using (MemoryStream ms = new MemoryStream(data))
-                        using (Image src = Image.FromStream(ms)) {
-                            Image made = Circle(new Bitmap(src), "", size);
+                        using (Image src = Image.FromStream(ms))
+                        using (Bitmap copy = new Bitmap(src)) {
+                            Image made = Circle(copy, "", size);
                             lock (_lock) { _cache[key] = made; }
                             // This runs on the download thread after the image is stored under the
                             // photo key.
@@ -110,8 +111,9 @@ namespace milaVik {
             }
             // An unreadable file returns null and is not cached, so the next call reads it again.
             try {
-                using (Image src = Image.FromFile(path)) {
-                    Image made = Circle(new Bitmap(src), "", size);
+                using (Image src = Image.FromFile(path))
+                using (Bitmap copy = new Bitmap(src)) {
+                    Image made = Circle(copy, "", size);
                     lock (_lock) { _cache[key] = made; }
                     return made;
                 }

@@ -40,6 +40,8 @@ namespace milaVik
         private Thread _listenThread;
         private volatile bool _closing;
         private volatile bool _open;
+        private volatile int _gen;          // CloseQuietly 마다 는다 — 그 앞에 시작한 고리는 지난 것이 된다
+        private BtNative.SOCKADDR_BTH? _advert;   // SDP 에 올려 둔 채널 (_gate 로 지킨다)
         private bool _wsaReady;
         private string _peer = "";
 
@@ -158,17 +160,18 @@ namespace milaVik
         /// <summary>기다리기. 별도 스레드에서 받아들이고, 붙으면 읽기 스레드로 넘긴다.</summary>
         public void Listen()
         {
-            // Drops any earlier link or listener first. _closing is cleared only afterwards, so
-            // the old loops see the close as deliberate.
+            // Drops any earlier link or listener first. Their loops keep the older gen, so they
+            // see the close as deliberate even after _closing is cleared.
             CloseQuietly();
             _closing = false;
             if (!_wsaReady) { State(SNo, "Windows 소켓을 열지 못했습니다."); return; }
-            _listenThread = new Thread(ListenLoop);
+            int gen = _gen;
+            _listenThread = new Thread(delegate() { ListenLoop(gen); });
             _listenThread.IsBackground = true;
             _listenThread.Start();
         }
 
-        private void ListenLoop()
+        private void ListenLoop(int gen)
         {
             IntPtr s = IntPtr.Zero;
             try
@@ -232,25 +235,28 @@ namespace milaVik
                 // Backlog of 1, because only one phone is served per Listen call.
                 if (BtNative.listen(s, 1) != 0)
                 {
+                    RegisterSdp(reg, BtNative.RNRSERVICE_DELETE);
                     State(SClosed, "기다리기를 시작하지 못했습니다 (오류 " + BtNative.WSAGetLastError() + ")");
                     BtNative.closesocket(s);
                     return;
                 }
-                // Stored before accept blocks so CloseQuietly can close it. Closing it makes
-                // accept return, and _closing then suppresses the error message.
-                lock (_gate) { _listenSocket = s; }
+                // Stored before accept blocks so CloseQuietly can close it and withdraw the advert.
+                // Closing it makes accept return, and Current(gen) then suppresses the error message.
+                lock (_gate) { _listenSocket = s; _advert = reg; }
                 State(SListening, "접속을 기다리는 중… (폰에서 [기기 고르기]로 이 PC 를 고르세요)");
                 IntPtr c = BtNative.accept(s, IntPtr.Zero, IntPtr.Zero);
+                // 이 채널은 더 기다리지 않으니 광고를 내린다 (닫혀서 깼으면 CloseQuietly 가 이미 내렸다).
+                Withdraw(gen);
                 if (c == IntPtr.Zero || c.ToInt64() == -1)
                 {
-                    if (!_closing) State(SClosed, "기다리다 끊겼습니다 (오류 " + BtNative.WSAGetLastError() + ")");
+                    if (Current(gen)) State(SClosed, "기다리다 끊겼습니다 (오류 " + BtNative.WSAGetLastError() + ")");
                     return;
                 }
                 // After the first accepted phone, the listening socket is closed. A second phone
                 // needs another Listen call.
                 lock (_gate) { _listenSocket = IntPtr.Zero; }
                 BtNative.closesocket(s);
-                Attach(c);
+                Attach(c, gen);
             }
             catch (Exception e)
             {
@@ -259,9 +265,9 @@ namespace milaVik
             }
         }
 
-        /// <summary>SPP 서비스 광고. 주어진 채널을 RFCOMM 서비스로 SDP 에 등록한다.
+        /// <summary>SPP 서비스 광고. 주어진 채널을 RFCOMM 서비스로 SDP 에 등록한다 (op 가 RNRSERVICE_DELETE 면 지운다).
         /// 실패하면 오류 글, 성공하면 빈 값.</summary>
-        private string RegisterSdp(BtNative.SOCKADDR_BTH addr)
+        private string RegisterSdp(BtNative.SOCKADDR_BTH addr, int op = BtNative.RNRSERVICE_REGISTER)
         {
             IntPtr pClass = IntPtr.Zero, pLocal = IntPtr.Zero, pCs = IntPtr.Zero;
             try
@@ -276,10 +282,11 @@ namespace milaVik
                 Marshal.Copy(la, 0, pLocal, la.Length);
                 // 프로토콜은 RFCOMM
                 BtNative.CSADDR_INFO cs = new BtNative.CSADDR_INFO();
-                cs.LocalAddr = pLocal;
-                cs.LocalAddrLength = la.Length;
-                cs.RemoteAddr = IntPtr.Zero;
-                cs.RemoteAddrLength = 0;
+                cs.LocalAddr.lpSockaddr = pLocal;
+                cs.LocalAddr.iSockaddrLength = la.Length;
+                cs.RemoteAddr.lpSockaddr = IntPtr.Zero;
+                cs.RemoteAddr.iSockaddrLength = 0;
+                cs.iSocketType = BtNative.SOCK_STREAM;
                 cs.iProtocol = BtNative.BTHPROTO_RFCOMM;
                 pCs = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(BtNative.CSADDR_INFO)));
                 Marshal.StructureToPtr(cs, pCs, false);
@@ -292,7 +299,7 @@ namespace milaVik
                 qs.dwNameSpace = BtNative.NS_BTH;
                 qs.dwNumberOfCsAddrs = 1;
                 qs.lpcsaBuffer = pCs;
-                if (BtNative.WSASetService(ref qs, BtNative.RNRSERVICE_REGISTER, 0) != 0)
+                if (BtNative.WSASetService(ref qs, op, 0) != 0)
                     return "오류 " + BtNative.WSAGetLastError();
                 return "";
             }
@@ -315,13 +322,14 @@ namespace milaVik
             _peer = name == null || name.Trim().Length == 0 ? BtNative.AddressText(address) : name.Trim();
             if (!_wsaReady) { State(SNo, "Windows 소켓을 열지 못했습니다."); return; }
             State(SConnecting, _peer + " 에 붙는 중…");
+            int gen = _gen;
             // Connect reuses the _listenThread field for its worker thread.
-            _listenThread = new Thread(delegate() { ConnectLoop(address); });
+            _listenThread = new Thread(delegate() { ConnectLoop(address, gen); });
             _listenThread.IsBackground = true;
             _listenThread.Start();
         }
 
-        private void ConnectLoop(ulong address)
+        private void ConnectLoop(ulong address, int gen)
         {
             IntPtr s = IntPtr.Zero;
             try
@@ -338,30 +346,30 @@ namespace milaVik
                 byte[] b = BtNative.ToBytes(a);
                 if (BtNative.connect(s, b, b.Length) != 0)
                 {
-                    State(SClosed, "붙지 못했습니다 (오류 " + BtNative.WSAGetLastError() + ") — 두 기기가 페어링되어 있고, 상대가 [기다리기] 중인지 확인해 주세요.");
+                    if (Current(gen)) State(SClosed, "붙지 못했습니다 (오류 " + BtNative.WSAGetLastError() + ") — 두 기기가 페어링되어 있고, 상대가 [기다리기] 중인지 확인해 주세요.");
                     BtNative.closesocket(s);
                     return;
                 }
-                Attach(s);
+                Attach(s, gen);
             }
             catch (Exception e)
             {
-                State(SClosed, "붙지 못했습니다 — " + Short(e));
+                if (Current(gen)) State(SClosed, "붙지 못했습니다 — " + Short(e));
                 try { if (s != IntPtr.Zero) BtNative.closesocket(s); } catch (Exception) { }
             }
         }
 
         /// <summary>연결된 소켓을 받아 받는 고리를 시작.</summary>
-        private void Attach(IntPtr s)
+        private void Attach(IntPtr s, int gen)
         {
-            // Close may have run while accept or connect was blocking. In that case the new socket
-            // is dropped instead of adopted.
-            if (_closing) { try { BtNative.closesocket(s); } catch (Exception) { } return; }
+            // Close, or a newer Listen or Connect, may have run while accept or connect was
+            // blocking. In that case the new socket is dropped instead of adopted.
+            if (!Current(gen)) { try { BtNative.closesocket(s); } catch (Exception) { } return; }
             // The handle is set before _open, so SendInner never sees _open true with no socket.
             lock (_gate) { _socket = s; }
             _open = true;
             State(SOpen, _peer.Length > 0 ? _peer + " 과 연결됨" : "연결됨");
-            _readThread = new Thread(delegate() { ReadLoop(s); });
+            _readThread = new Thread(delegate() { ReadLoop(s, gen); });
             _readThread.IsBackground = true;
             _readThread.Start();
         }
@@ -369,13 +377,13 @@ namespace milaVik
         /// <summary>
         /// recv returns 0 on an orderly close and a negative value on error. Either ends the loop.
         /// </summary>
-        private void ReadLoop(IntPtr s)
+        private void ReadLoop(IntPtr s, int gen)
         {
             byte[] chunk = new byte[4096];
             BtFrame.Reader reader = new BtFrame.Reader();
             try
             {
-                while (!_closing)
+                while (Current(gen))
                 {
                     int n = BtNative.recv(s, chunk, chunk.Length, 0);
                     if (n <= 0) break;
@@ -395,20 +403,20 @@ namespace milaVik
                         if (cb != null) { try { cb(f); } catch (Exception) { } }
                     }
                 }
-                if (!_closing) State(SClosed, "상대가 연결을 끊었습니다.");
+                if (Current(gen)) State(SClosed, "상대가 연결을 끊었습니다.");
             }
             catch (Exception e)
             {
-                if (!_closing) State(SClosed, "연결이 끊겼습니다 — " + Short(e));
+                if (Current(gen)) State(SClosed, "연결이 끊겼습니다 — " + Short(e));
             }
             finally
             {
-                try { BtNative.closesocket(s); } catch (Exception) { }
-                // Clears the field only if it still holds this socket, so a newer link attached
-                // meanwhile is left alone.
-                lock (_gate) { if (_socket == s) _socket = IntPtr.Zero; }
-                // _open is cleared on every exit, including after a "bye" or a send failure.
-                _open = false;
+                // Closes and clears only if the field still holds this socket. Otherwise
+                // CloseQuietly has already closed it and cleared _open, and the handle may now
+                // belong to a newer link.
+                bool mine;
+                lock (_gate) { mine = _socket == s; if (mine) { _socket = IntPtr.Zero; _open = false; } }
+                if (mine) { try { BtNative.closesocket(s); } catch (Exception) { } }
             }
         }
 
@@ -470,16 +478,32 @@ namespace milaVik
 
         private void CloseQuietly()
         {
-            // _closing is set before the sockets close, so the loops read their resulting errors
-            // as intentional.
+            // _closing and _gen change before the sockets close, so the loops read their resulting
+            // errors as intentional.
             _closing = true;
             _open = false;
+            // 기다리던 소켓을 닫기 전에 내려, 같은 채널을 새로 여는 기다리기의 광고와 엇갈리지 않게 한다.
+            Withdraw(_gen);
             IntPtr l, s;
             // Handles are swapped out under the lock and closed outside it, so two concurrent
             // closes never close the same handle twice.
-            lock (_gate) { l = _listenSocket; s = _socket; _listenSocket = IntPtr.Zero; _socket = IntPtr.Zero; }
+            lock (_gate) { _gen++; l = _listenSocket; s = _socket; _listenSocket = IntPtr.Zero; _socket = IntPtr.Zero; }
             if (l != IntPtr.Zero) { try { BtNative.closesocket(l); } catch (Exception) { } }
             if (s != IntPtr.Zero) { try { BtNative.closesocket(s); } catch (Exception) { } }
+        }
+
+        /// <summary>올려 둔 광고를 내린다. gen 이 지난 고리면 CloseQuietly 가 이미 내렸으니 그대로 둔다.</summary>
+        private void Withdraw(int gen)
+        {
+            BtNative.SOCKADDR_BTH? adv;
+            lock (_gate) { adv = gen == _gen ? _advert : null; if (adv != null) _advert = null; }
+            if (adv != null) RegisterSdp(adv.Value, BtNative.RNRSERVICE_DELETE);
+        }
+
+        /// <summary>gen 에 시작한 고리가 아직 지금 것인가. Close 나 새 Listen·Connect 뒤에는 아니다.</summary>
+        private bool Current(int gen)
+        {
+            return !_closing && gen == _gen;
         }
 
         /// <summary>

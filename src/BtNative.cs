@@ -22,7 +22,7 @@ namespace milaVik
         /// </summary>
         public const int NS_BTH = 16;
         public const int RNRSERVICE_REGISTER = 0;
-        public const int RNRSERVICE_DELETE = 1;
+        public const int RNRSERVICE_DELETE = 2;
         public const int SOCKET_ERROR = -1;
         /// <summary>
         /// All bits set. Compare it against the IntPtr that WSASocket and accept return.
@@ -72,7 +72,7 @@ namespace milaVik
         [DllImport("ws2_32.dll")]
         public static extern int WSAGetLastError();
 
-        [DllImport("ws2_32.dll", SetLastError = true)]
+        [DllImport("ws2_32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         public static extern int WSASetService(ref WSAQUERYSET qs, int op, int flags);
 
         // ── bthprops.cpl (Bluetooth 기기) ─────────────────────
@@ -233,12 +233,17 @@ namespace milaVik
             public ushort manufacturer;
         }
 
+        public struct SOCKET_ADDRESS
+        {
+            public IntPtr lpSockaddr;
+            public int iSockaddrLength;
+        }
+
         public struct CSADDR_INFO
         {
-            public IntPtr LocalAddr;
-            public int LocalAddrLength;
-            public IntPtr RemoteAddr;
-            public int RemoteAddrLength;
+            public SOCKET_ADDRESS LocalAddr;
+            public SOCKET_ADDRESS RemoteAddr;
+            public int iSocketType;
             public int iProtocol;
         }
 
@@ -281,10 +286,9 @@ namespace milaVik
             /// dwSize must hold the struct size, and the LPWStr fields are passed as wide strings.
             /// </summary>
             public int dwSize;
-            public IntPtr lpServiceClassId;
-            public IntPtr lpServiceClassInfo;
             [MarshalAs(UnmanagedType.LPWStr)]
             public string lpszServiceInstanceName;
+            public IntPtr lpServiceClassId;
             public IntPtr lpVersion;
             [MarshalAs(UnmanagedType.LPWStr)]
             public string lpszComment;

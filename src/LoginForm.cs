@@ -618,7 +618,7 @@ namespace milaVik
             {
                 // A room picked from the recent list may have a name or password shorter than the
                 // current minimum. It is still let in when the saved entry for that room holds a
-                // password.
+                // password and a nickname is given.
                 bool legacyRecent = fromRecent
                     && (JoinPlan.TooShortRoom(room) || JoinPlan.TooShortPass(pass));
                 RoomEntry known = _s.FindRoom(room);
@@ -634,6 +634,13 @@ namespace milaVik
                     if (room.Length == 0 || JoinPlan.TooShortRoom(room) || JoinPlan.BadRoomChars(room)) { _room.Focus(); return; }
                     // Focus goes to the first bad field in room, password, nickname order.
                     if (pass.Trim().Length == 0 || JoinPlan.TooShortPass(pass)) { _pass.Focus(); return; }
+                    _nick.Focus();
+                    return;
+                }
+                // 짧은 이름·비밀번호만 봐 주고, 닉네임은 그대로 봅니다.
+                if (nick.Length == 0)
+                {
+                    MessageBox.Show(this, "닉네임을 넣어 주세요.", "확인해 주세요", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     _nick.Focus();
                     return;
                 }

@@ -41,8 +41,7 @@ namespace milaVik
         /// </summary>
         private BtFile.In _incoming;
         private Row _incomingRow;
-        private Row _sendingRow;
-        private string _sendingId = "";
+        private readonly Dictionary<string, Row> _sending = new Dictionary<string, Row>();   // 상대 확인(fok)을 기다리는 보낸 파일, id 별로
 
         public BluetoothForm(Settings s, string nick)
         {
@@ -299,6 +298,8 @@ namespace milaVik
                 // d is declared inside the loop, so each menu item captures its own device.
                 cm.Items.Add(d.Label(), null, (a, b) => _link.Connect(d.raw, d.name));
             }
+            // 닫히면 버린다 — 누를 때마다 새로 만든다. 누른 일을 마친 뒤에 버리도록 미룬다.
+            cm.Closed += (a, b) => BeginInvoke(new MethodInvoker(cm.Dispose));
             cm.Show(_btnPick, new Point(0, _btnPick.Height));
         }
 
@@ -393,16 +394,16 @@ namespace milaVik
             }
             if (f.type == "fok")
             {
-                // A fok for any id other than the current send is ignored.
-                if (_sendingRow != null && _sendingId == f.id)
+                // A fok for an id that is not waiting for confirmation is ignored.
+                Row sent;
+                lock (_sending) { if (_sending.TryGetValue(f.id, out sent)) _sending.Remove(f.id); }
+                if (sent != null)
                 {
-                    _sendingRow.done = f.ok;
-                    _sendingRow.progress = -1;
-                    _sendingRow.note = f.ok ? "" : (f.err.Length > 0 ? "받는 쪽에서 실패: " + f.err : "실패");
-                    UpdateFileRow(_sendingRow);
+                    sent.done = f.ok;
+                    sent.progress = -1;
+                    sent.note = f.ok ? "" : (f.err.Length > 0 ? "받는 쪽에서 실패: " + f.err : "실패");
+                    UpdateFileRow(sent);
                     if (!f.ok) MessageBox.Show(this, "상대가 파일을 받지 못했습니다.\r\n" + f.err, "블루투스 파일", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    _sendingId = "";
-                    _sendingRow = null;
                 }
                 return;
             }
@@ -470,10 +471,9 @@ namespace milaVik
             var row = Row.File(true, _nick, name, size, Msg.Now());
             row.path = path;
             row.progress = 0;
-            // A fok is matched only against this id and row, so only the most recently started
-            // send is tracked.
-            _sendingId = id;
-            _sendingRow = row;
+            // A fok is matched by this id, so each file sent keeps its row until its own fok comes,
+            // even when the next file has already started.
+            lock (_sending) { _sending[id] = row; }
             // This method runs off the UI thread, so the row is added to the list through the UI
             // thread. Later progress changes write to row fields here and are only shown through
             // UpdateFileRow.
@@ -481,7 +481,7 @@ namespace milaVik
 
             if (!_link.Send(BtFrame.File(id, _nick, name, size, sha, Msg.Now())))
             {
-                FailSend(row);
+                FailSend(id, row);
                 return;
             }
             int total = BtFile.Parts(size);
@@ -492,7 +492,7 @@ namespace milaVik
                     byte[] chunk = BtFile.ReadChunk(path, i);
                     if (!_link.Send(BtFrame.Part(id, i, BtFile.B64(chunk))))
                     {
-                        FailSend(row);
+                        FailSend(id, row);
                         return;
                     }
                     // Progress is refreshed on every fourth chunk and on the last one. With 10
@@ -513,26 +513,30 @@ namespace milaVik
                 row.note = "상대 확인 기다리는 중";
                 BeginInvokeSafe(new MethodInvoker(() => UpdateFileRow(row)));
             }
-            catch (Exception) { FailSend(row); }
+            catch (Exception) { FailSend(id, row); }
         }
 
         /// <summary>
         /// Clearing the tracked id means a late fok for this file is ignored.
         /// </summary>
-        private void FailSend(Row row)
+        private void FailSend(string id, Row row)
         {
             row.progress = -1;
             row.note = "보내지 못했습니다";
-            _sendingId = "";
-            _sendingRow = null;
+            lock (_sending) { _sending.Remove(id); }
             BeginInvokeSafe(new MethodInvoker(() => { UpdateFileRow(row); ShowBox("파일을 보내지 못했습니다 — 연결을 확인해 주세요."); }));
         }
 
         private void ReceiveBegin(BtFrame f)
         {
             // Only one incoming transfer exists at a time. A new file header abandons the one in
-            // progress.
-            if (_incoming != null) _incoming.Cancel("새 파일이 와서 그만 받습니다");
+            // progress, and its row and sender are told so.
+            if (_incoming != null)
+            {
+                _incoming.Cancel("새 파일이 와서 그만 받습니다");
+                _link.Send(BtFrame.Fok(_incoming.id, false, "새 파일이 와서 그만 받습니다"));
+                if (_incomingRow != null) { _incomingRow.progress = -1; _incomingRow.note = "받지 못했습니다"; UpdateFileRow(_incomingRow); }
+            }
             _incoming = new BtFile.In();
             // Received files are staged in a temp folder. The user copies them out later through
             // SaveRow.
@@ -914,6 +918,7 @@ namespace milaVik
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("설명 보기", null, (a, b) => ShowHelp());
             // Opens 160 px to the left because the button is anchored at the right edge.
+            menu.Closed += (a, b) => BeginInvoke(new MethodInvoker(menu.Dispose));
             menu.Show(anchor, new Point(-160, anchor.Height));
         }
 

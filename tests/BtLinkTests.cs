@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace milaVik.Tests
@@ -12,10 +15,11 @@ namespace milaVik.Tests
         private const string AddrA = "00:11:22:33:44:55";
         private const string AddrB = "00:11:22:33:44:66";
 
-        private static void Air()
+        private static string Air()
         {
             string dir = Path.Combine(Path.GetTempPath(), "milaVik-air-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("BTSTUB_DIR", dir);
+            return dir;
         }
 
         private static void Radio(string name, string addr)
@@ -28,12 +32,13 @@ namespace milaVik.Tests
         private sealed class End
         {
             public readonly BtLink link = new BtLink();
+            public readonly ConcurrentQueue<string> seen = new ConcurrentQueue<string>();
             private readonly BlockingCollection<string> _states = new BlockingCollection<string>();
             private readonly BlockingCollection<BtFrame> _frames = new BlockingCollection<BtFrame>();
 
             public End()
             {
-                link.StateChanged += (s, note) => _states.Add(s);
+                link.StateChanged += (s, note) => { seen.Enqueue(s); _states.Add(s); };
                 link.FrameArrived += f => _frames.Add(f);
             }
 
@@ -125,6 +130,98 @@ namespace milaVik.Tests
             b.link.Connect(devs[0].raw, devs[0].name);
             b.Wait(BtLink.SClosed);
             Assert.False(b.link.IsOpen);
+        }
+
+        [Fact]
+        public void ListenAgainAndSwitchSidesWithoutStaleClosedOrAdverts()
+        {
+            string air = Air();
+            Radio("A", AddrA);
+            End a = new End();
+            a.link.Listen();
+            a.Wait(BtLink.SListening);
+            a.link.Listen();                    // 앞의 기다리기는 조용히 접힌다
+            a.Wait(BtLink.SListening);
+            Assert.DoesNotContain(BtLink.SClosed, a.seen);
+
+            Radio("B", AddrB);
+            End b = new End();
+            b.link.Connect(BtNative.ParseAddress(AddrA), "A");
+            a.Wait(BtLink.SOpen);
+            b.Wait(BtLink.SOpen);
+            Assert.Empty(Directory.GetFiles(air, "*.sdp"));     // 받고 나면 광고를 내린다
+
+            // 연결된 채로 B 가 기다리기로 돌아서고, A 가 B 에 다시 붙는다.
+            b.link.Listen();
+            b.Wait(BtLink.SListening);
+            a.Wait(BtLink.SClosed);
+            Radio("A", AddrA);
+            a.link.Connect(BtNative.ParseAddress(AddrB), "B");
+            a.Wait(BtLink.SOpen);
+            b.Wait(BtLink.SOpen);
+            Assert.DoesNotContain(BtLink.SClosed, b.seen);
+            Assert.True(b.link.IsOpen);
+            a.link.Close();
+            b.Wait(BtLink.SClosed);
+            b.link.Close();
+            Assert.Empty(Directory.GetFiles(air, "*.sdp"));
+        }
+
+        // 창이 여러 파일을 잇달아 보내고(PickFiles 의 보내기 스레드처럼), 상대의 확인이 뒤늦게 와도 줄마다 받는다.
+        [Fact]
+        public void WindowSendsTwoFilesInARowAndEachGetsItsConfirmation()
+        {
+            Air();
+            Radio("A", AddrA);
+            BluetoothForm f = null;
+            ManualResetEventSlim shown = new ManualResetEventSlim();
+            Thread ui = new Thread(() =>
+            {
+                f = new BluetoothForm(new Settings(), "에이");
+                f.Shown += (x, e) => shown.Set();
+                Application.Run(f);
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            Assert.True(shown.Wait(10000));
+            f.Invoke(new MethodInvoker(() => ((Button)Find(f, "이 기기에서 기다리기")).PerformClick()));
+            Until(() => (bool)f.Invoke(new Func<bool>(() => Find(f, "접속을 기다리는 중…") != null)));
+
+            Radio("B", AddrB);
+            End b = new End();
+            b.link.Connect(BtNative.ParseAddress(AddrA), "A");
+            b.Wait(BtLink.SOpen);
+            b.Next(BtFrame.THi);
+            MethodInfo send = typeof(BluetoothForm).GetMethod("SendFile", BindingFlags.NonPublic | BindingFlags.Instance);
+            string[] ids = new string[2];
+            for (int k = 0; k < 2; k++)
+            {
+                string path = Path.GetTempFileName();
+                File.WriteAllBytes(path, new byte[100 + k]);
+                send.Invoke(f, new object[] { path });
+                ids[k] = b.Next(BtFrame.TFile).id;
+                b.Next(BtFrame.TPart);
+                b.Next(BtFrame.TFend);
+            }
+            b.link.Send(BtFrame.Fok(ids[0], true, ""));
+            b.link.Send(BtFrame.Fok(ids[1], true, ""));
+            Until(() => (bool)f.Invoke(new Func<bool>(() => Find(f, "100B · 보냄") != null && Find(f, "101B · 보냄") != null)));
+            f.Invoke(new MethodInvoker(f.Close));
+            ui.Join();
+            b.link.Close();
+        }
+
+        private static void Until(Func<bool> ok)
+        {
+            for (int i = 0; i < 100 && !ok(); i++) Thread.Sleep(100);
+            Assert.True(ok());
+        }
+
+        private static Control Find(Control c, string text)
+        {
+            if (c.Text == text) return c;
+            foreach (Control k in c.Controls) { Control hit = Find(k, text); if (hit != null) return hit; }
+            return null;
         }
     }
 }

@@ -66,10 +66,11 @@ typedef struct
 } search_params;
 typedef struct { int32_t dwSize; } radio_params;
 typedef struct { int32_t dwSize; uint64_t address; uint16_t name[248]; uint32_t cls; uint16_t lmp, manufacturer; } radio_info;
-typedef struct { void *local; int32_t localLen; void *remote; int32_t remoteLen; int32_t protocol; } csaddr_info;
+typedef struct { void *addr; int32_t len; } socket_address;
+typedef struct { socket_address local, remote; int32_t socketType, protocol; } csaddr_info;
 typedef struct
 {
-    int32_t dwSize; void *classId, *classInfo; uint16_t *instanceName; void *version; uint16_t *comment;
+    int32_t dwSize; uint16_t *instanceName; void *classId, *version; uint16_t *comment;
     int32_t nameSpace; void *provider, *context; int32_t nProtocols; void *protocols, *query;
     int32_t nCsAddrs; csaddr_info *csa; int32_t outFlags; void *blob;
 } wsaqueryset;
@@ -79,8 +80,8 @@ _Static_assert(sizeof(sockaddr_bth) == 30, "SOCKADDR_BTH");
 _Static_assert(sizeof(device_info) == 560, "BLUETOOTH_DEVICE_INFO");
 _Static_assert(sizeof(search_params) == 40, "BLUETOOTH_DEVICE_SEARCH_PARAMS");
 _Static_assert(sizeof(radio_info) == 520, "BLUETOOTH_RADIO_INFO");
-_Static_assert(sizeof(csaddr_info) == 32, "CSADDR_INFO");
-_Static_assert(sizeof(wsaqueryset) == 128, "WSAQUERYSET");
+_Static_assert(sizeof(csaddr_info) == 40, "CSADDR_INFO");
+_Static_assert(sizeof(wsaqueryset) == 120, "WSAQUERYSET");
 
 /* ── 이 라디오와 공중 ── */
 
@@ -423,17 +424,25 @@ EXPORT int closesocket(intptr_t s)
     return mine ? 0 : fail(WSAENOTSOCK);
 }
 
-EXPORT int WSASetService(wsaqueryset *qs, int op, int flags)
+/* 유니코드 판만 있다 (ANSI 판 WSASetServiceA 는 없다). */
+EXPORT int WSASetServiceW(wsaqueryset *qs, int op, int flags)
 {
-    char path[4096], text[32];
+    char path[4096], text[32], had[32];
     (void)flags;
     if (!qs || qs->dwSize != (int32_t)sizeof *qs) return fail(WSAEFAULT);
-    path_of(path, sizeof path, my_addr(), "sdp");
-    if (op == 1) { unlink(path); return 0; }                         /* RNRSERVICE_DELETE */
-    if (op != 0 || qs->nCsAddrs < 1 || !qs->csa) return fail(WSAEINVAL);
+    if ((op != 0 && op != 2) || qs->nCsAddrs < 1 || !qs->csa) return fail(WSAEINVAL);    /* REGISTER, DELETE */
+    if (qs->csa->socketType != SOCK_STREAM || qs->csa->protocol != BTHPROTO_RFCOMM) return fail(WSAEINVAL);
     sockaddr_bth a;
-    if (read_bth(qs->csa->local, qs->csa->localLen, &a) != 0) return SOCKET_ERROR;
+    if (read_bth(qs->csa->local.addr, qs->csa->local.len, &a) != 0) return SOCKET_ERROR;
     if (a.port == 0 || a.port == BT_PORT_ANY) return fail(WSAEINVAL);
+    path_of(path, sizeof path, a.addr ? a.addr : my_addr(), "sdp");     /* 그 주소의 라디오에 */
+    snprintf(text, sizeof text, "%u", a.port);
+    if (op == 2)                                                      /* 그 채널의 기록만 지운다 */
+    {
+        if (read_file(path, had, sizeof had) != 0 || strcmp(had, text) != 0) return fail(WSASERVICE_NOT_FOUND);
+        unlink(path);
+        return 0;
+    }
     announce();
     snprintf(text, sizeof text, "%u\n", a.port);
     if (write_file(path, text) != 0) return fail(from_errno(errno));
