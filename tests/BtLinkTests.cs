@@ -113,7 +113,7 @@ namespace milaVik.Tests
 
             b.link.Close();
             a.Wait(BtLink.SClosed);
-            Assert.False(a.link.IsOpen);
+            Until(() => !a.link.IsOpen);        // 알림은 소켓을 닫기 바로 앞에 온다
             a.link.Close();
         }
 
@@ -182,6 +182,7 @@ namespace milaVik.Tests
                 Application.Run(f);
             });
             ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;             // 시험이 실패해도 창 스레드가 시험 프로세스를 붙잡지 않게
             ui.Start();
             Assert.True(shown.Wait(10000));
             f.Invoke(new MethodInvoker(() => ((Button)Find(f, "이 기기에서 기다리기")).PerformClick()));

@@ -1,12 +1,12 @@
 using System;
-using System.CodeDom.Compiler;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using Microsoft.CSharp;
 using milaVik;
 using Xunit;
 
@@ -127,10 +127,21 @@ namespace milaVik.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(exe));
             File.WriteAllText(exe, "old");
             string neu = Path.Combine(_tmp, "milaVik.exe");
-            CompilerResults cr = new CSharpCodeProvider().CompileAssemblyFromSource(
-                new CompilerParameters { GenerateExecutable = true, OutputAssembly = neu },
-                "class P { static void Main() { System.IO.File.WriteAllText(System.AppDomain.CurrentDomain.BaseDirectory + \"ran\", \"1\"); } }");
-            Assert.False(cr.Errors.HasErrors);
+            // 새 exe: 제 폴더에 "ran" 을 남긴다. (CodeDom 은 Mono 에서 컴파일러의 끝을 가끔 놓쳐 멈추니 바로 짓는다.)
+            AssemblyBuilder ab = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("milaVik"), AssemblyBuilderAccess.Save, _tmp);
+            TypeBuilder tb = ab.DefineDynamicModule("milaVik", "milaVik.exe").DefineType("P");
+            MethodBuilder main = tb.DefineMethod("Main", MethodAttributes.Static | MethodAttributes.Public, typeof(void), Type.EmptyTypes);
+            ILGenerator il = main.GetILGenerator();
+            il.Emit(OpCodes.Call, typeof(AppDomain).GetProperty("CurrentDomain").GetGetMethod());
+            il.Emit(OpCodes.Callvirt, typeof(AppDomain).GetProperty("BaseDirectory").GetGetMethod());
+            il.Emit(OpCodes.Ldstr, "ran");
+            il.Emit(OpCodes.Call, typeof(string).GetMethod("Concat", new[] { typeof(string), typeof(string) }));
+            il.Emit(OpCodes.Ldstr, "1");
+            il.Emit(OpCodes.Call, typeof(File).GetMethod("WriteAllText", new[] { typeof(string), typeof(string) }));
+            il.Emit(OpCodes.Ret);
+            tb.CreateType();
+            ab.SetEntryPoint(main);
+            ab.Save("milaVik.exe");
 
             Assert.True(UpdateDownloader.CanReplace(exe));
             Assert.True(UpdateDownloader.ApplyAndRestart(neu, exe));

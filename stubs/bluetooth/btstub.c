@@ -215,11 +215,13 @@ static void utf16(const char *s, uint16_t *out, int max)
 }
 
 /* ── 소켓 손잡이: fd 에 세대 번호를 붙인다 ──
- * Windows 소켓은 닫은 뒤 곧바로 다시 쓰이지 않지만 fd 번호는 바로 다시 쓰인다. BtLink 는 같은 소켓을
- * 두 번 닫기도 하므로, 낡은 손잡이로 남의 fd(X 연결 등)를 닫지 않게 세대가 맞을 때만 fd 로 푼다. */
+ * Windows 소켓은 닫은 뒤 곧바로 다시 쓰이지 않지만 fd 번호는 바로 다시 쓰인다. 낡은 손잡이가
+ * 남아 있을 수 있으니, 그것으로 남의 fd(X 연결 등)를 닫지 않게 세대가 맞을 때만 fd 로 푼다. */
 
 #define MAX_FD 65536
 static uint32_t gens[MAX_FD];
+static uint32_t users[MAX_FD];      /* 이 fd 로 지금 부르는 중인 수 — 닫기는 모두 끝난 뒤로 미룬다 */
+static uint8_t doomed[MAX_FD];
 static uint32_t next_gen = 1;
 static pthread_mutex_t gen_lock = PTHREAD_MUTEX_INITIALIZER;
 
@@ -244,11 +246,23 @@ static int fd_of(intptr_t s)
     {
         pthread_mutex_lock(&gen_lock);
         ok = gens[fd] == g;
+        if (ok) users[fd]++;
         pthread_mutex_unlock(&gen_lock);
     }
     if (!ok) { fail(WSAENOTSOCK); return -1; }
     return (int)fd;
 }
+
+/* fd_of 로 쥔 fd 를 놓는다 (HELD 변수가 범위를 벗어날 때). 다른 스레드가 부르는 중에 닫히면 그 fd 가
+ * 곧바로 남(프로그램의 다른 소켓)에게 다시 쓰여 엉뚱한 데서 읽고 쓰게 되니, 마지막으로 놓는 쪽이 닫는다. */
+static void put(int *fd)
+{
+    if (*fd < 0) return;
+    pthread_mutex_lock(&gen_lock);
+    if (--users[*fd] == 0 && doomed[*fd]) { doomed[*fd] = 0; close(*fd); }
+    pthread_mutex_unlock(&gen_lock);
+}
+#define HELD __attribute__((cleanup(put)))
 
 static int read_bth(const void *name, int len, sockaddr_bth *a)
 {
@@ -304,7 +318,7 @@ EXPORT int ws_bind(intptr_t s, const void *name, int len)
 {
     sockaddr_bth a;
     struct sockaddr_in in;
-    int fd = fd_of(s);
+    int fd HELD = fd_of(s);
     if (fd < 0 || read_bth(name, len, &a) != 0) return SOCKET_ERROR;
     loopback(&in, a.port == BT_PORT_ANY ? 0 : a.port);
     if (syscall(SYS_bind, fd, &in, sizeof in) != 0) return fail(from_errno(errno));
@@ -316,7 +330,7 @@ EXPORT int ws_getsockname(intptr_t s, void *name, int *len)
     struct sockaddr_in in;
     socklen_t n = sizeof in;
     sockaddr_bth a;
-    int fd = fd_of(s);
+    int fd HELD = fd_of(s);
     if (fd < 0) return SOCKET_ERROR;
     if (!name || !len || *len < (int)sizeof a) return fail(WSAEFAULT);
     if (syscall(SYS_getsockname, fd, &in, &n) != 0) return fail(from_errno(errno));
@@ -331,7 +345,7 @@ EXPORT int ws_getsockname(intptr_t s, void *name, int *len)
 
 EXPORT int ws_listen(intptr_t s, int backlog)
 {
-    int fd = fd_of(s);
+    int fd HELD = fd_of(s);
     if (fd < 0) return SOCKET_ERROR;
     if (syscall(SYS_listen, fd, backlog) != 0) return fail(from_errno(errno));
     return 0;
@@ -342,7 +356,7 @@ EXPORT intptr_t ws_accept(intptr_t s, void *addr, int *len)
     (void)addr; (void)len;
     for (;;)
     {
-        int fd = fd_of(s);
+        int fd HELD = fd_of(s);
         if (fd < 0) return INVALID_SOCKET;
         int c = (int)syscall(SYS_accept4, fd, NULL, NULL, SOCK_CLOEXEC);
         if (c >= 0) return adopt(c);
@@ -357,7 +371,7 @@ EXPORT int ws_connect(intptr_t s, const void *name, int len)
     struct sockaddr_in in;
     char path[4096], text[64];
     uint32_t port;
-    int fd = fd_of(s);
+    int fd HELD = fd_of(s);
     if (fd < 0 || read_bth(name, len, &a) != 0) return SOCKET_ERROR;
     port = a.port;
     if (port == 0)
@@ -386,7 +400,7 @@ EXPORT int ws_send(intptr_t s, const void *buf, int len, int flags)
     (void)flags;
     for (;;)
     {
-        int fd = fd_of(s);
+        int fd HELD = fd_of(s);
         if (fd < 0) return SOCKET_ERROR;
         long n = syscall(SYS_sendto, fd, buf, (size_t)len, MSG_NOSIGNAL, NULL, 0);
         if (n >= 0) return (int)n;
@@ -399,7 +413,7 @@ EXPORT int ws_recv(intptr_t s, void *buf, int len, int flags)
     (void)flags;
     for (;;)
     {
-        int fd = fd_of(s);
+        int fd HELD = fd_of(s);
         if (fd < 0) return SOCKET_ERROR;
         long n = syscall(SYS_recvfrom, fd, buf, (size_t)len, 0, NULL, NULL);
         if (n >= 0) return (int)n;
@@ -410,7 +424,7 @@ EXPORT int ws_recv(intptr_t s, void *buf, int len, int flags)
 /* shutdown 이 다른 스레드의 accept·recv 를 깨운다 (close 만으로는 리눅스에서 깨지 않는다). */
 EXPORT int closesocket(intptr_t s)
 {
-    int fd = fd_of(s);
+    int fd HELD = fd_of(s);
     if (fd < 0) return SOCKET_ERROR;
     pthread_mutex_lock(&gen_lock);
     int mine = gens[fd] == (uint32_t)((uint64_t)s >> 32);
@@ -418,7 +432,7 @@ EXPORT int closesocket(intptr_t s)
     {
         gens[fd] = 0;
         shutdown(fd, SHUT_RDWR);
-        close(fd);
+        doomed[fd] = 1;
     }
     pthread_mutex_unlock(&gen_lock);
     return mine ? 0 : fail(WSAENOTSOCK);
