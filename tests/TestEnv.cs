@@ -1,7 +1,8 @@
 using System;
 using System.IO;
 
-// 시험들은 한 줄로 돕니다 — BtLinkTests 가 환경 변수로 라디오를 바꾸는 동안 다른 스레드가 환경(DISPLAY, PATH 등)을 읽으면 엇갈립니다.
+// 시험들은 한 줄로 돕니다 — BtLinkTests 가 환경 변수로 라디오를 바꾸는 동안
+// 다른 스레드가 환경(DISPLAY, PATH 등)을 읽으면 엇갈립니다.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace System.Runtime.CompilerServices
