@@ -308,29 +308,29 @@ namespace milaVik
             string msg = note == null ? "" : note;
             // Recognised states are open, listening, connecting, off and no. Any other state is
             // treated as closed.
-            if (state == "open")
+            if (state == BtLink.SOpen)
             {
                 SetStatus(msg.Length > 0 ? msg : "연결됨", false);
                 ShowSetup(false);
                 // The hi frame announces our nick. The peer turns it into a join notice and its
                 // status line.
-                _link.Send(BtFrame.Hi(_nick, "1.0.5"));
+                _link.Send(BtFrame.Hi(_nick, Bundle.AppVersion));
                 return;
             }
-            if (state == "listening")
+            if (state == BtLink.SListening)
             {
                 SetStatus(msg.Length > 0 ? msg : "접속을 기다리는 중…", false);
                 ShowSetup(true);
                 if (_setupTitle != null) _setupTitle.Text = "접속을 기다리는 중…";
                 return;
             }
-            if (state == "connecting")
+            if (state == BtLink.SConnecting)
             {
                 SetStatus(msg.Length > 0 ? msg : "붙는 중…", false);
                 ShowSetup(true);
                 return;
             }
-            if (state == "off" || state == "no")
+            if (state == BtLink.SOff || state == BtLink.SNo)
             {
                 SetStatus(msg, true);
                 ShowSetup(true);
@@ -361,7 +361,7 @@ namespace milaVik
         private void HandleFrame(BtFrame f)
         {
             if (f == null) return;
-            if (f.type == "hi")
+            if (f.type == BtFrame.THi)
             {
                 if (f.nick != null && f.nick.Trim().Length > 0)
                 {
@@ -371,28 +371,28 @@ namespace milaVik
                 }
                 return;
             }
-            if (f.type == "msg")
+            if (f.type == BtFrame.TMsg)
             {
                 // Falls back to local time when the sender's timestamp is zero or absent.
                 AddRow(new Row { mine = false, nick = f.nick, text = f.text, ts = f.ts > 0 ? f.ts : Msg.Now() });
                 return;
             }
-            if (f.type == "file")
+            if (f.type == BtFrame.TFile)
             {
                 ReceiveBegin(f);
                 return;
             }
-            if (f.type == "part")
+            if (f.type == BtFrame.TPart)
             {
                 ReceivePart(f);
                 return;
             }
-            if (f.type == "fend")
+            if (f.type == BtFrame.TFend)
             {
                 ReceiveEnd(f);
                 return;
             }
-            if (f.type == "fok")
+            if (f.type == BtFrame.TFok)
             {
                 // A fok for an id that is not waiting for confirmation is ignored.
                 Row sent;
@@ -407,7 +407,7 @@ namespace milaVik
                 }
                 return;
             }
-            if (f.type == "fcancel")
+            if (f.type == BtFrame.TFcancel)
             {
                 if (_incoming != null && _incoming.id == f.id)
                 {
@@ -457,8 +457,7 @@ namespace milaVik
             try { size = new FileInfo(path).Length; } catch (Exception) { return; }
             if (BtFile.TooBig(size))
             {
-                // 20971520 is 20 × 1024 × 1024, the 20 MB limit shown to the user.
-                ShowBox("블루투스로는 " + BtFile.SizeText(20971520L) + "까지 보낼 수 있습니다 (" + BtFile.SizeText(size) + ").\r\n큰 파일은 인터넷 대화방에서 보내 주세요.");
+                ShowBox("블루투스로는 " + BtFile.SizeText(BtFile.MAX_BYTES) + "까지 보낼 수 있습니다 (" + BtFile.SizeText(size) + ").\r\n큰 파일은 인터넷 대화방에서 보내 주세요.");
                 return;
             }
             if (!_link.IsOpen) { ShowBox("연결이 끊겨 파일을 보내지 못했습니다."); return; }
@@ -913,7 +912,7 @@ namespace milaVik
             menu.Items.Add("연결 끊기", null, (a, b) =>
             {
                 _link.Close();
-                ApplyState("closed", "연결을 끊었습니다.");
+                ApplyState(BtLink.SClosed, "연결을 끊었습니다.");
             });
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("설명 보기", null, (a, b) => ShowHelp());

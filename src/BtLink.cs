@@ -393,7 +393,7 @@ namespace milaVik
                         BtFrame f = frames[i];
                         // "bye" closes at once. Frames after it in the same batch are not
                         // delivered.
-                        if (f.type == "bye")
+                        if (f.type == BtFrame.TBye)
                         {
                             State(SClosed, (_peer.Length > 0 ? _peer : "상대") + " 가 나갔습니다.");
                             CloseQuietly();

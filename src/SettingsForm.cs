@@ -154,9 +154,7 @@ namespace milaVik
             _rowUp.Controls.Add(_intervalDetail);
             _notesTitle = Ui.Label("업데이트 내역", 9f, Ui.TEXT, true);
             _rowUp.Controls.Add(_notesTitle);
-            _notesLabel = Ui.Label(
-                "v1.0.5 — Cloudflare 기본 서버 · 블루투스 파일 전송 · 아이콘 통일 · 자동 업데이트 개선\r\nv1.0.4 — 파일 저장 위치 고르기 · 서버 목록·신호 세기 · 내 프로필 표시 수정",
-                8.5f, Ui.SUB);
+            _notesLabel = Ui.Label(Changelog.Now + "\r\n" + Changelog.Prev, 8.5f, Ui.SUB);
             _notesLabel.AutoSize = false;
             _rowUp.Controls.Add(_notesLabel);
             _btnUpd = Ui.Small("업데이트 확인");
@@ -396,7 +394,7 @@ namespace milaVik
             // If the active server is removed, fall back to the fixed default address. The
             // comparison ignores case. FillServers selects index 0 when that address is not in the
             // list.
-            if (string.Equals(_s.server, u, StringComparison.OrdinalIgnoreCase)) _s.server = "https://relay-server.example";
+            if (string.Equals(_s.server, u, StringComparison.OrdinalIgnoreCase)) _s.server = ServerList.Default;
             _s.Save();
             FillServers(_s.server);
             ApplyServer();

@@ -32,7 +32,7 @@ namespace milaVik
                         // A manual check always asks. An automatic one asks only if
                         // AutoUpdatePlan.Announce allows it for this code, the skipped version and
                         // the last announced code.
-                        if (manual || AutoUpdatePlan.Announce(u.code, 6, s.skipVersion, announced[0]))
+                        if (manual || AutoUpdatePlan.Announce(u.code, Bundle.VersionCode, s.skipVersion, announced[0]))
                         {
                             announced[0] = u.code;   // 올린 새 판을 다시 켜도 묻지 않도록
                             AskUpdate(owner, s, u, manual);
