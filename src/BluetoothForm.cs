@@ -743,7 +743,7 @@ namespace milaVik
             bubble.Fill = m.mine ? Ui.MINE : Ui.OTHER;
             bubble.Border = m.mine ? Color.Transparent : Ui.LINE;
             bubble.Radius = 14;
-            bubble.Padding = new System.Windows.Forms.Padding(10, 7, 10, 7);
+            bubble.Padding = new Padding(10, 7, 10, 7);
 
             // The 20 px taken off matches the bubble's 10 px left and right padding. Measuring at
             // inner - 4 leaves slack so the label wraps no later than it was measured.

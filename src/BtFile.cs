@@ -108,9 +108,9 @@ namespace milaVik
                     got += more;
                 }
                 if (got == want) return b;
-                byte[] short_ = new byte[got];
-                Array.Copy(b, 0, short_, 0, got);
-                return short_;
+                byte[] shorter = new byte[got];
+                Array.Copy(b, 0, shorter, 0, got);
+                return shorter;
             }
         }
 

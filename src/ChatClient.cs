@@ -371,12 +371,12 @@ namespace milaVik
         {
             WsConn c = _conn;
             if (c == null || !c.IsOpen) return false;
-            Dictionary<string, object> fil = Json.NewObj();
-            fil["id"] = fileId;
+            Dictionary<string, object> file = Json.NewObj();
+            file["id"] = fileId;
             Dictionary<string, object> o = Json.NewObj();
             o["t"] = "say";
             o["text"] = text == null ? "" : text;
-            o["file"] = fil;
+            o["file"] = file;
             return c.SendText(Json.Stringify(o));
         }
 

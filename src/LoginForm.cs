@@ -400,8 +400,8 @@ namespace milaVik
 
             _savePass.Location = new Point(x, y);
             // 체크 상자가 잘리지 않도록 높이를 맞춥니다.
-            int savPassH = _savePass.PreferredSize.Height;
-            if (savPassH > _savePass.Height) _savePass.Height = savPassH;
+            int savePassH = _savePass.PreferredSize.Height;
+            if (savePassH > _savePass.Height) _savePass.Height = savePassH;
             y = _savePass.Bottom + 12;
 
             Ui.FitButton(_join, 44);
@@ -457,10 +457,7 @@ namespace milaVik
             if (_s.UsesPhoto() && _s.avatarPath.Length > 0 && File.Exists(_s.avatarPath))
                 _avatarBox.Image = _avatars.FromFile(_s.avatarPath, 56);
             else
-            {
-                int idx = _s.avatarColor;
-                _avatarBox.Image = Avatars.Circle(Profile.Colors[idx], Profile.Initial(_s.nick), 56);
-            }
+                _avatarBox.Image = Avatars.Circle(Profile.Colors[_s.avatarColor], Profile.Initial(_s.nick), 56);
             // An empty nickname shows a fallback label instead of a blank line.
             _profileName.Text = _s.nick.Length > 0 ? _s.nick : "이름 없음";
             // avatarColor is zero-based, so the number shown is one higher. For example, colour 0

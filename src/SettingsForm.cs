@@ -81,12 +81,12 @@ namespace milaVik
                 // This checks the saved active server, which ApplyServer keeps equal to the
                 // current list selection.
                 var url = _s.server;
-                int code;
-                var err = HttpFile.Health(url, out code);
+                int ms;
+                var err = HttpFile.Health(url, out ms);
                 MessageBox.Show(
                     this,
                     err.Length == 0
-                        ? (ServerList.Display(url) + "\r\n\r\n서버가 살아 있습니다 · " + SignalPlan.Text(code) + "\r\n바로 들어갈 수 있습니다.")
+                        ? (ServerList.Display(url) + "\r\n\r\n서버가 살아 있습니다 · " + SignalPlan.Text(ms) + "\r\n바로 들어갈 수 있습니다.")
                         : err,
                     "서버 확인", MessageBoxButtons.OK,
                     err.Length == 0 ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
